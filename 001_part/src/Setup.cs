@@ -12,9 +12,9 @@ using System.Windows.Forms;
 
 internal static class Setup
 {
-    public const string Production = "https://www.selector.example/revit/api/v1";
-    public const string Pilot = "https://staging.selector.example/revit/api/v1";
-    private const string ExpectedPayloadHash = "7c7793ff622b3dac248eee6cd5aa5c4c44a3363b118fcde6e79f1334cc54214e";
+    public const string Production = "https://www.selector.example/gp/revit/api/v1";
+    public const string Pilot = "https://staging.selector.example/gp/revit/api/v1";
+    private const string ExpectedPayloadHash = PayloadSeal.Hash;
     private static string PayloadBase;
     private static string TemporaryPayload;
     private static string Payload { get { return Path.Combine(PayloadBase, "bestanden"); } }

@@ -174,7 +174,7 @@ namespace CalroRo.RevitSelector
                     // A 429 is retried only for GETs, for POSTs carrying an Idempotency-Key, and
                     // for auth/installation. A 429 on auth/token is thrown, and AccessAsync does
                     // not catch 429, so the stored refresh token is kept.
-                    if (response.StatusCode == HttpStatusCode.TooManyRequests && path != "auth/token" && (body == null || key != null || path == "auth/installation"))
+                    if (response.StatusCode == (HttpStatusCode)429 && path != "auth/token" && (body == null || key != null || path == "auth/installation"))
                     {
                         // Retry-After as a delta wins, then the seconds until its date, otherwise
                         // 2 s. A date already past gives a negative delay, which waits the 1 s

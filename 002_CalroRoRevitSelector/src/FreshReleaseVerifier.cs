@@ -25,7 +25,7 @@ public static class FreshReleaseVerifier
         foreach(string path in Directory.GetFiles(Path.Combine(root,"examples"),"*-response.json"))
         {
             using JsonDocument doc=JsonDocument.Parse(File.ReadAllText(path));var response=doc.RootElement;if(ApiClient.Text(response,"status")!="matched")continue;
-            using var window=new SelectorWindow(new SelectorHandler(null),null,new Settings{api_url="https://warning-fixture.example/revit/api/v1"});
+            using var window=new SelectorWindow(new SelectorHandler(null),null,new Settings{api_url="https://warning-fixture.example/gp/revit/api/v1"});
             typeof(SelectorWindow).GetMethod("ShowSelection",Private).Invoke(window,new object[]{response,null});
             var products=(ListBox)typeof(SelectorWindow).GetField("products",Private).GetValue(window);var details=(TextBox)typeof(SelectorWindow).GetField("details",Private).GetValue(window);int idx=0;
             foreach(var result in response.GetProperty("results").EnumerateArray())

@@ -152,7 +152,7 @@ public static class RevitWriter
         unit.Document.Regenerate();
     }
 
-    public static FamilyInstance Apply(Document document, JsonElement selection, JsonElement product, string familyPath, FamilyInstance? target, XYZ? point, Level level, CancellationToken cancellation = default, JsonElement connection = default)
+    public static FamilyInstance Apply(Document document, JsonElement selection, JsonElement product, string familyPath, FamilyInstance? target, XYZ? point = null, Level? level = null, CancellationToken cancellation = default, JsonElement connection = default)
     {
         // Cancellation is checked before changes start and again before each commit, so a
         // cancelled run leaves the project unchanged.
@@ -281,7 +281,7 @@ public static class RevitWriter
                 PreserveConnections(placed, existingConnections);
                 // The snapshot is written only after every value, dimension and connection check
                 // has passed.
-                Store(placed,SchemaId,"CalroRoSelectionV2",JsonSerializer.Serialize(new { schema_version="2.1",selection_id=ApiClient.Text(selection,"selection_id"),selection,inputs=selection.GetProperty("inputs"),source=selection.GetProperty("source"),product,connection=connection.ValueKind==JsonValueKind.Object?(object)connection:null,bim_sha256=hash,bim_release=release }));
+                Store(placed,SchemaId,"CalroRoSelectionV2",JsonSerializer.Serialize(new { storage_version="2.1",selection_id=ApiClient.Text(selection,"selection_id"),selection,inputs=selection.GetProperty("inputs"),source=selection.GetProperty("source"),product,connection=connection.ValueKind==JsonValueKind.Object?(object)connection:null,bim_sha256=hash,bim_release=release }));
                 cancellation.ThrowIfCancellationRequested();
                 if (trans.Commit() != TransactionStatus.Committed) throw new InvalidOperationException("Revit heeft de wijziging geweigerd.");
             }

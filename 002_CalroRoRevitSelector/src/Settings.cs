@@ -4,7 +4,7 @@ public sealed class Settings {
  public string api_url { get; set; } = "https://revit-api.example/gp/revit/api/v1";
  public string family_cache { get; set; } = "";
  public string connection_mode { get; set; } = "automatic_installation";
- public static string DirectoryPath { get => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"CalroRo","Revit"); }
+ public static string DirectoryPath { get => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"CalroRo","Revit"); }
  /// <summary>
  /// A missing file gives the defaults. A file holding the JSON literal null deserializes to null
  /// and is rejected.
@@ -25,6 +25,11 @@ public sealed class ConnectionState {
  public static ConnectionState Create() => new ConnectionState{installation_id=Guid.NewGuid().ToString("D"),installation_secret=Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+','-').Replace('/','_')};
  public void Validate(){if(version!=1||!Guid.TryParseExact(installation_id,"D",out _)||!Regex.IsMatch(installation_secret??"","^[A-Za-z0-9_-]{43}$")||(refresh_token!=null&&!Regex.IsMatch(refresh_token,"^[A-Za-z0-9_-]{43}$")))throw new InvalidOperationException("De lokale verbinding is beschadigd. Herstel de beveiligde verbindingsgegevens; bestaande selecties worden niet aan een nieuwe identiteit toegewezen.");}
 }
+/// <summary>
+/// Where ApiClient keeps the installation identity and refresh token. Lock holds an exclusive lock
+/// across processes until disposed, and throws IOException while another holder has it.
+/// </summary>
+public interface IConnectionStore { ConnectionState Read(); void Write(ConnectionState state); IDisposable Lock(); }
 public sealed class ProtectedConnectionStore : IConnectionStore {
  readonly string file; readonly byte[] entropy;
  /// <summary>
