@@ -34,14 +34,15 @@ public class InputVerifierTests
 
 static class Paths
 {
-    /// <summary>The repository's add-in folder, found upwards from the test output.</summary>
-    public static string Addin
+    /// <summary>The repository root, found upwards from the test output.</summary>
+    public static string Root
     {
         get
         {
             var directory = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(directory, "002_CalroRoRevitSelector"))) directory = Path.GetDirectoryName(directory);
-            return Path.Combine(directory, "002_CalroRoRevitSelector");
+            return directory;
         }
     }
+    public static string Addin => Path.Combine(Root, "002_CalroRoRevitSelector");
 }
