@@ -1,8 +1,12 @@
 // Stand-in for the Revit 2027 API, namespaces Autodesk.Revit.UI, .UI.Events and .UI.Selection:
 // only the members the add-in calls. WPF does not exist under Mono, so ribbon images are
-// System.Drawing images. Members that need the host program throw NotSupportedException.
+// System.Drawing images. What needs Revit's window (picking a point, showing a dialog, running
+// external events in the UI loop) goes through the static hooks that the host program (stubs/RevitHost)
+// sets; without a host, a pick is cancelled, a dialog is written to standard error and an external
+// event is denied.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI
@@ -42,34 +46,64 @@ namespace Autodesk.Revit.UI
     }
     public class UIApplication
     {
-        public ApplicationServices.Application Application { get; protected set; }
-        public UIDocument ActiveUIDocument { get; protected set; }
-        public IntPtr MainWindowHandle { get; protected set; }
-        public UIDocument OpenAndActivateDocument(string path) => throw Unfinished.Member("UIApplication.OpenAndActivateDocument");
+        public UIApplication(ApplicationServices.Application application) { Application = application; }
+        public ApplicationServices.Application Application { get; }
+        public UIDocument ActiveUIDocument { get; private set; }
+        /// <summary>Set by the host program to its main window.</summary>
+        public IntPtr MainWindowHandle { get; set; }
+        public UIDocument OpenAndActivateDocument(string path) => Activate(Application.OpenDocumentFile(path));
+        /// <summary>Host hook: makes a document the active one.</summary>
+        public UIDocument Activate(Document document) => ActiveUIDocument = document == null ? null : new UIDocument(document);
     }
     public class UIDocument
     {
-        public Document Document { get; protected set; }
-        public Selection.Selection Selection { get; protected set; }
+        public UIDocument(Document document) { Document = document; }
+        public Document Document { get; }
+        public Selection.Selection Selection { get; } = new();
     }
     public class ExternalCommandData { public UIApplication Application { get; set; } }
     public class ExternalEvent : IDisposable
     {
+        bool pending;
         ExternalEvent(IExternalEventHandler handler) { Handler = handler; }
         public IExternalEventHandler Handler { get; }
+        /// <summary>Host hook: queues the event for the host's UI loop, which then calls Run.</summary>
+        public static Action<ExternalEvent> Dispatcher { get; set; }
         public static ExternalEvent Create(IExternalEventHandler handler) => new(handler);
-        public ExternalEventRequest Raise() => throw Unfinished.Member("ExternalEvent.Raise");
+        public ExternalEventRequest Raise()
+        {
+            if (Dispatcher == null) return ExternalEventRequest.Denied;
+            if (pending) return ExternalEventRequest.Pending;
+            pending = true;
+            Dispatcher(this);
+            return ExternalEventRequest.Accepted;
+        }
+        /// <summary>Host hook: runs the handler in the API context.</summary>
+        public void Run(UIApplication application) { pending = false; Handler.Execute(application); }
         public void Dispose() { }
     }
-    public static class TaskDialog { public static void Show(string title, string mainInstruction) => throw Unfinished.Member("TaskDialog.Show"); }
+    public enum TaskDialogResult { None, Ok, Cancel, Close }
+    public static class TaskDialog
+    {
+        /// <summary>Host hook: shows a title and message.</summary>
+        public static Action<string, string> Presenter { get; set; }
+        public static TaskDialogResult Show(string title, string mainInstruction)
+        {
+            if (Presenter != null) Presenter(title, mainInstruction); else Console.Error.WriteLine(title + ": " + mainInstruction);
+            return TaskDialogResult.Close;
+        }
+    }
 }
 namespace Autodesk.Revit.UI.Events { public class IdlingEventArgs : EventArgs { } }
 namespace Autodesk.Revit.UI.Selection
 {
     public class Selection
     {
-        public ICollection<ElementId> GetElementIds() => throw Unfinished.Member("Selection.GetElementIds");
-        public void SetElementIds(ICollection<ElementId> ids) => throw Unfinished.Member("Selection.SetElementIds");
-        public XYZ PickPoint(string prompt) => throw Unfinished.Member("Selection.PickPoint");
+        readonly List<ElementId> ids = new();
+        /// <summary>Host hook: asks the user for a point; null means the user pressed Esc.</summary>
+        public static Func<string, XYZ> PointPicker { get; set; }
+        public ICollection<ElementId> GetElementIds() => ids.ToList();
+        public void SetElementIds(ICollection<ElementId> elementIds) { ids.Clear(); ids.AddRange(elementIds); }
+        public XYZ PickPoint(string prompt) => PointPicker?.Invoke(prompt) ?? throw new Exceptions.OperationCanceledException("Het kiezen van een punt is geannuleerd.");
     }
 }

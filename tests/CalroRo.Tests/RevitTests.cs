@@ -1,0 +1,154 @@
+using System.Text.Json;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Mechanical;
+using Autodesk.Revit.UI;
+using CalroRo.RevitSelector;
+using Xunit;
+using RevitApplication = Autodesk.Revit.ApplicationServices.Application;
+
+public class StartupTests
+{
+    [Fact]
+    public void StartupAddsTheGpTechnicsPanelAndItsButton()
+    {
+        var application = new UIControlledApplication();
+        Assert.Equal(Result.Succeeded, new App().OnStartup(application));
+        var panel = Assert.Single(application.Panels);
+        Assert.Equal("GP Technics", panel.Name);
+        var button = (PushButton)panel.Items.First();
+        Assert.Equal("Selecteer\nbatterij", button.ItemText);
+        Assert.Equal(typeof(Command).FullName, button.Data.ClassName);
+        Assert.NotNull(button.LargeImage);
+    }
+
+    [Fact]
+    public void TheCommandRefusesWhenNoProjectIsOpen()
+    {
+        string message = null;
+        var ui = new UIApplication(new RevitApplication());
+        Assert.Equal(Result.Cancelled, new Command().Execute(new ExternalCommandData { Application = ui }, ref message, new ElementSet()));
+    }
+}
+
+/// <summary>A project in the Revit stand-in with selections made by the API stand-in.</summary>
+public sealed class Model
+{
+    public readonly Document Document = new RevitApplication().NewProjectDocument(UnitSystem.Imperial);
+    public Level Level => new FilteredElementCollector(Document).OfClass(typeof(Level)).Cast<Level>().First();
+    readonly ApiClient api;
+    public Model(ApiServer server) { api = server.Client(); }
+
+    public (JsonElement Selection, JsonElement Product, string Family) Select(string stem, int rows)
+    {
+        var selection = api.CalculateAsync(ApiServer.Request(stem), Guid.NewGuid(), CancellationToken.None).Result;
+        var product = selection.GetProperty("results").EnumerateArray().First(r => r.GetProperty("rows").GetInt32() == rows);
+        return (selection, product, api.DownloadFamilyAsync(product, CancellationToken.None).Result);
+    }
+    public FamilyInstance Place((JsonElement Selection, JsonElement Product, string Family) s, double x) =>
+        RevitWriter.Apply(Document, s.Selection, s.Product, s.Family, null, new XYZ(x, 0, 0), Level);
+    public static void ReadsBack(FamilyInstance unit, JsonElement product)
+    {
+        var mappings = product.GetProperty("bim").GetProperty("parameters").EnumerateArray().ToArray();
+        foreach (var m in mappings)
+            Assert.True(RevitWriter.Matches(RevitWriter.MappedParameter(unit, m, mappings) ?? RevitWriter.MappedParameter(unit.Symbol, m, mappings), m), ApiClient.Text(m, "name"));
+    }
+}
+
+public class RevitWriterTests : IClassFixture<ApiServer>
+{
+    readonly ApiServer server;
+    public RevitWriterTests(ApiServer server) { this.server = server; }
+
+    [Theory]
+    [InlineData("cooler-rectangular-right", 4)]
+    [InlineData("heater-round-left", 2)]
+    [InlineData("changeover-rectangular-right", 3)]
+    public void ApplyPlacesAUnitWhoseWrittenParametersReadBack(string stem, int rows)
+    {
+        var model = new Model(server);
+        var selection = model.Select(stem, rows);
+        var unit = model.Place(selection, 0);
+        Assert.True(RevitWriter.IsGpUnit(unit));
+        Model.ReadsBack(unit, selection.Product);
+        using var snapshot = JsonDocument.Parse(RevitWriter.ReadSnapshot(unit));
+        Assert.Equal(ApiClient.Text(selection.Selection, "selection_id"), ApiClient.Text(snapshot.RootElement, "selection_id"));
+        Assert.Equal(4, unit.MEPModel.ConnectorManager.Connectors.Size);
+    }
+
+    [Fact]
+    public void UpdatingKeepsTheConnectionsAndEqualValuesShareAType()
+    {
+        var model = new Model(server);
+        var right = model.Select("cooler-rectangular-right", 4);
+        var unit = model.Place(right, 0);
+        var sibling = model.Place(right, 8);
+        Assert.Equal(unit.Symbol.Id, sibling.Symbol.Id);
+        var inlet = unit.MEPModel.ConnectorManager.Connectors.First(c => c.Domain == Domain.DomainHvac && c.AssignedFlowDirection == FlowDirectionType.In);
+        using (var t = new Transaction(model.Document, "kanaal"))
+        {
+            t.Start();
+            var type = new FilteredElementCollector(model.Document).OfClass(typeof(DuctType)).Cast<DuctType>().First(d => d.FamilyName == "Rectangular Duct");
+            Duct.Create(model.Document, type.Id, model.Level.Id, inlet, inlet.Origin + inlet.CoordinateSystem.BasisZ * 3);
+            t.Commit();
+        }
+        var siblingSnapshot = RevitWriter.ReadSnapshot(sibling);
+
+        var left = model.Select("cooler-rectangular-left", 4);
+        Assert.Same(unit, RevitWriter.Apply(model.Document, left.Selection, left.Product, left.Family, unit));
+        Model.ReadsBack(unit, left.Product);
+        Assert.NotEqual(sibling.Symbol.Id, unit.Symbol.Id);
+        Assert.True(unit.MEPModel.ConnectorManager.Connectors.First(c => c.Id == inlet.Id).IsConnected);
+        Assert.Equal(siblingSnapshot, RevitWriter.ReadSnapshot(sibling));
+    }
+
+    [Fact]
+    public void AFailedApplyLeavesTheModelAsItWas()
+    {
+        var model = new Model(server);
+        var cooler = model.Select("cooler-round-left", 4);
+        var unit = model.Place(cooler, 0);
+        var heater = model.Select("cooler-round-right", 3);
+        int count = new FilteredElementCollector(model.Document).GetElementCount();
+        var snapshot = RevitWriter.ReadSnapshot(unit);
+        var symbol = unit.Symbol.Id;
+        void Unchanged()
+        {
+            Assert.Equal(count, new FilteredElementCollector(model.Document).GetElementCount());
+            Assert.Equal(snapshot, RevitWriter.ReadSnapshot(unit));
+            Assert.Equal(symbol, unit.Symbol.Id);
+        }
+
+        var missing = System.Text.Json.Nodes.JsonNode.Parse(heater.Product.GetRawText());
+        missing["bim"]["parameters"].AsArray().Add(new System.Text.Json.Nodes.JsonObject { ["name"] = "GP_Not_In_The_Family", ["unit"] = "mm", ["value"] = 1 });
+        var error = Assert.Throws<InvalidOperationException>(() => RevitWriter.Apply(model.Document, heater.Selection, JsonDocument.Parse(missing.ToJsonString()).RootElement, heater.Family, unit));
+        Assert.Contains("GP_Not_In_The_Family", error.Message);
+        Unchanged();
+
+        var checksum = System.Text.Json.Nodes.JsonNode.Parse(heater.Product.GetRawText());
+        checksum["bim"]["sha256"] = new string('0', 64);
+        Assert.Contains("modelchecksum", Assert.Throws<InvalidOperationException>(() => RevitWriter.Apply(model.Document, heater.Selection, JsonDocument.Parse(checksum.ToJsonString()).RootElement, heater.Family, unit)).Message);
+        Unchanged();
+
+        Assert.Throws<OperationCanceledException>(() => RevitWriter.Apply(model.Document, heater.Selection, heater.Product, heater.Family, unit, null, null, new CancellationToken(true)));
+        Unchanged();
+
+        using (var t = new Transaction(model.Document, "vastzetten")) { t.Start(); unit.Pinned = true; t.Commit(); }
+        Assert.Contains("niet-vastgezette", Assert.Throws<InvalidOperationException>(() => RevitWriter.Apply(model.Document, heater.Selection, heater.Product, heater.Family, unit)).Message);
+        Unchanged();
+    }
+
+    [Fact]
+    public void TheSavedSnapshotSurvivesSaveAndReopen()
+    {
+        var model = new Model(server);
+        var unit = model.Place(model.Select("changeover-round-left", 4), 0);
+        var path = Path.Combine(Path.GetTempPath(), "calroro-" + Guid.NewGuid().ToString("N") + ".rvt");
+        model.Document.SaveAs(path, new SaveAsOptions());
+        model.Document.Close(false);
+        var reopened = model.Document.Application.OpenDocumentFile(path);
+        var again = (FamilyInstance)reopened.GetElement(unit.UniqueId);
+        Assert.Equal(unit.Id, again.Id);
+        Assert.Equal(RevitWriter.ReadSnapshot(unit), RevitWriter.ReadSnapshot(again));
+        Assert.True(RevitWriter.IsGpUnit(again));
+    }
+}
