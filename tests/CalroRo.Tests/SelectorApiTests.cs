@@ -11,11 +11,15 @@ public sealed class ApiServer : IDisposable
 {
     static readonly string Data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CalroRo", "SelectorApi");
     Process process;
+    readonly string families;
     public readonly int Port;
     public string Url => "https://localhost:" + Port + "/gp/revit/api/v1";
 
-    public ApiServer()
+    public ApiServer() : this(null) { }
+    /// <summary>families: the folder of family files to serve instead of the stand-in's own.</summary>
+    internal ApiServer(string families)
     {
+        this.families = families;
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start(); Port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
         Start();
@@ -27,7 +31,7 @@ public sealed class ApiServer : IDisposable
     public void Start()
     {
         var dll = Directory.GetFiles(Path.Combine(Paths.Root, "stubs", "SelectorApi", "bin"), "SelectorApi.dll", SearchOption.AllDirectories).First();
-        process = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" --port " + Port + " --data \"" + Data + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+        process = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" --port " + Port + " --data \"" + Data + "\"" + (families == null ? "" : " --families \"" + families + "\"")) { UseShellExecute = false, RedirectStandardOutput = true });
         process.StandardOutput.ReadLine();
         for (int i = 0; i < 100; i++)
         {
