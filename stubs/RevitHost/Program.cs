@@ -58,7 +58,9 @@ sealed class HostWindow : Form
         LoadAddins();
         Application.Idle += (_, _) =>
         {
-            controlled.RaiseIdling(ui);
+            // Revit reports an add-in's failure in an event handler instead of closing.
+            try { controlled.RaiseIdling(ui); }
+            catch (Exception error) { MessageBox.Show(this, error.ToString(), "Fout in add-in"); }
             // An add-in may open and activate another project.
             if (ui.ActiveUIDocument?.Document != shown) ShowElements();
         };
@@ -80,8 +82,8 @@ sealed class HostWindow : Form
             }
         foreach (var panel in controlled.Panels)
         {
-            var group = new GroupBox { Text = panel.Name, AutoSize = true, Height = 90 };
-            var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true };
+            var group = new GroupBox { Text = panel.Name, Width = 20 + 118 * panel.Items.Count, Height = 90 };
+            var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill };
             foreach (var item in panel.Items.OfType<PushButton>())
             {
                 var button = new Button { Text = item.ItemText, Image = item.LargeImage, TextImageRelation = TextImageRelation.ImageAboveText, Width = 110, Height = 62 };

@@ -45,5 +45,15 @@ public class IntegrationTests
         Assert.True(report.GetProperty("fresh_release").GetBoolean());
         Assert.True(Report(verification, "warning-controls-report.json").GetProperty("passed").GetBoolean());
         Assert.Equal(16, Report(verification, "air-network-report.json").GetProperty("units").GetInt32());
+
+        // The live review opens the saved demo project's ACK unit in the selector window; closing it
+        // reports that the unit's snapshot stayed as it was.
+        using var host = new System.Windows.Forms.Form();
+        ui.MainWindowHandle = host.Handle;
+        Environment.SetEnvironmentVariable("GP_REVIT_SHOW_LIVE_REVIEW", "1");
+        try { FreshReleaseVerifier.ShowLiveReview(ui, verification); }
+        finally { Environment.SetEnvironmentVariable("GP_REVIT_SHOW_LIVE_REVIEW", null); }
+        System.Windows.Forms.Application.OpenForms.OfType<SelectorWindow>().Last().Close();
+        Assert.True(Report(verification, "ui-cancel-preservation-report.json").GetProperty("passed").GetBoolean());
     }
 }
