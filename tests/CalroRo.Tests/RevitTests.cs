@@ -28,6 +28,25 @@ public class StartupTests
         var ui = new UIApplication(new RevitApplication());
         Assert.Equal(Result.Cancelled, new Command().Execute(new ExternalCommandData { Application = ui }, ref message, new ElementSet()));
     }
+
+    [Fact]
+    public void TheCommandOpensOneSelectorWindowWithTheSelectedDuctsSizeAndFlow()
+    {
+        string message = null;
+        var ui = new UIApplication(new RevitApplication());
+        using var host = new System.Windows.Forms.Form();
+        ui.MainWindowHandle = host.Handle;
+        var document = ui.OpenAndActivateDocument(Path.Combine(Paths.Root, "stubs", "RevitHost", "sample.rvt")).Document;
+        var round = new FilteredElementCollector(document).OfClass(typeof(Duct)).First(d => d.get_Parameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM) != null);
+        ui.ActiveUIDocument.Selection.SetElementIds(new[] { round.Id });
+        Assert.Equal(Result.Succeeded, new Command().Execute(new ExternalCommandData { Application = ui }, ref message, new ElementSet()));
+        Assert.Equal(Result.Succeeded, new Command().Execute(new ExternalCommandData { Application = ui }, ref message, new ElementSet()));
+        var window = Assert.Single(System.Windows.Forms.Application.OpenForms.OfType<SelectorWindow>());
+        decimal Field(string name) => ((System.Windows.Forms.NumericUpDown)typeof(SelectorWindow).GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(window)).Value;
+        Assert.Equal(315, Math.Round(Field("diameter"), 6));
+        Assert.Equal(800, Math.Round(Field("flow"), 2));
+        window.Close();
+    }
 }
 
 /// <summary>A project in the Revit stand-in with selections made by the API stand-in.</summary>

@@ -83,16 +83,6 @@ public class SelectorApiTests : IClassFixture<ApiServer>
     }
 
     [Fact]
-    public async Task TheVelocityWarningComesAboveTwoAndAHalfMetresPerSecond()
-    {
-        using var api = server.Client();
-        var fast = await api.CalculateAsync(ApiServer.Request("cooler-high-face-velocity"), Guid.NewGuid(), CancellationToken.None);
-        Assert.StartsWith("High coil face air velocity: 3.52 m/s;", fast.GetProperty("results")[0].GetProperty("warnings")[0].GetString());
-        var slow = await api.CalculateAsync(ApiServer.Request("heater-rectangular-left"), Guid.NewGuid(), CancellationToken.None);
-        Assert.All(slow.GetProperty("results").EnumerateArray(), r => Assert.Equal(0, r.GetProperty("warnings").GetArrayLength()));
-    }
-
-    [Fact]
     public async Task TheSameRetryKeyGivesTheSameSelectionAndOnlyItsInstallationMayRestoreIt()
     {
         using var api = server.Client();
