@@ -85,7 +85,7 @@ static class Coil
             // Changeover: both duties share the air flow and the medium flow of the primary duty.
             if (mode == "changeover") { var other = primary == "cooling" ? "heating" : "cooling"; outcomes[other] = Solve(duties[other], rows, tubes, width, face, flow, cAir, ua, fluid, first.MediumRate); }
             int circuits = Circuits(first.Flow, tubes);
-            var product = Product(series, mode, side, round, width, height, rows, circuits, flow, face, first, outcomes, primary, families[series], selectionId, basePath, inputs);
+            var product = Product(series, mode, side, round, width, height, rows, circuits, flow, face, first, duties, outcomes, primary, families[series], selectionId, basePath, inputs);
             if (mode == "changeover" && (string)inputs["selection_policy"] == "require_both" && !(bool)product["meets_both_duties"]) continue;
             results.Add(product);
         }
@@ -146,7 +146,7 @@ static class Coil
         double span = Math.Abs(d.AirIn - d.MediumIn), shr = d.Required > 0 ? d.Sensible / d.Required : 1;
         // The wet coil carries latent heat too: the air side's capacity rate grows by 1/SHR.
         double cAirEffective = cAir / shr;
-        double Capacity(double rate) => Effectiveness(ua, Math.Min(cAirEffective, rate), Math.Max(cAirEffective, rate)) * Math.Min(cAirEffective, rate) * span;
+        double Capacity(double rate, double surface) => Effectiveness(surface, Math.Min(cAirEffective, rate), Math.Max(cAirEffective, rate)) * Math.Min(cAirEffective, rate) * span;
         double rateFound;
         if (sharedRate is double shared) rateFound = shared;
         else if (d.MediumOut is double outlet)
@@ -159,11 +159,10 @@ static class Coil
             // Solved outlet: the smallest medium flow with which the coil meets the target while
             // keeping the asked surface reserve.
             double reserved = 1 + Number(d.Limits, "surface_reserve_min_percent", 0) / 100, low = 1e-4, high = cAirEffective * 50;
-            double Reserved(double rate) => Effectiveness(ua / reserved, Math.Min(cAirEffective, rate), Math.Max(cAirEffective, rate)) * Math.Min(cAirEffective, rate) * span;
-            if (Reserved(high) < d.Required) rateFound = cAirEffective * 4;
-            else { for (int i = 0; i < 80; i++) { double mid = (low + high) / 2; if (Reserved(mid) >= d.Required) high = mid; else low = mid; } rateFound = high; }
+            if (Capacity(high, ua / reserved) < d.Required) rateFound = cAirEffective * 4;
+            else { for (int i = 0; i < 80; i++) { double mid = (low + high) / 2; if (Capacity(mid, ua / reserved) >= d.Required) high = mid; else low = mid; } rateFound = high; }
         }
-        double available = Capacity(rateFound);
+        double available = Capacity(rateFound, ua);
         o.MediumRate = rateFound;
         o.Capacity = sharedRate != null ? available : Math.Min(available, d.Required);
         o.Meets = available >= d.Required * 0.999;
@@ -207,7 +206,7 @@ static class Coil
     static JsonObject Mapping(string name, string unit, JsonNode value) => new() { ["name"] = name, ["unit"] = unit, ["value"] = value };
 
     static JsonObject Product(string series, string mode, string side, bool round, double width, double height, int rows, int circuits, double flow, double face,
-        Outcome first, Dictionary<string, Outcome> outcomes, string primary, Family family, string selectionId, string basePath, JsonObject inputs)
+        Outcome first, Dictionary<string, Duty> duties, Dictionary<string, Outcome> outcomes, string primary, Family family, string selectionId, string basePath, JsonObject inputs)
     {
         bool cooler = mode != "heater", left = side == "left";
         string size = round ? width.ToString(Invariant) : width.ToString(Invariant) + "x" + height.ToString(Invariant);
@@ -249,24 +248,21 @@ static class Coil
             product["warnings"].AsArray().Add("High coil face air velocity: " + first.Velocity.ToString("0.0#", Invariant) + " m/s; recommended maximum 2.5 m/s. Condensate may be carried into the duct during wet cooling. Reduce airflow or choose a larger unit.");
         if (mode == "changeover")
         {
-            var duties = new JsonObject();
+            var judged = new JsonObject();
             foreach (var name in new[] { "cooling", "heating" })
             {
-                var d = inputs["duties"][name];
-                var duty = new Duty { AirIn = Number(d["air"], "inlet_temperature_c"), RhIn = Number(d["air"], "inlet_relative_humidity_percent"), MediumIn = Number(d["medium"], "inlet_temperature_c") };
-                duties[name] = new JsonObject { ["meets_requirements"] = outcomes[name].Meets, ["performance"] = Performance(duty, outcomes[name], flow), ["target_margin_percent"] = R(outcomes[name].Margin, 1) };
+                judged[name] = new JsonObject { ["meets_requirements"] = outcomes[name].Meets, ["performance"] = Performance(duties[name], outcomes[name], flow), ["target_margin_percent"] = R(outcomes[name].Margin, 1) };
                 string prefix = name == "cooling" ? "GP_Cooling_" : "GP_Heating_";
                 mappings.Add(Mapping(prefix + "Capacity", "kW", R(outcomes[name].Capacity, 3))); mappings.Add(Mapping(prefix + "Air_Outlet_Temperature", "C", R(outcomes[name].AirOut)));
             }
-            product["duties"] = duties;
+            product["duties"] = judged;
             product["meets_both_duties"] = outcomes.Values.All(o => o.Meets);
             product["meets_requirements"] = outcomes[primary].Meets;
             mappings.Add(Mapping("GP_Selection_Mode", "text", "changeover")); mappings.Add(Mapping("GP_Performance_Duty", "text", primary)); mappings.Add(Mapping("GP_Primary_Duty", "text", primary));
         }
         else
         {
-            var air = inputs["air"]; var duty = new Duty { AirIn = Number(air, "inlet_temperature_c"), RhIn = Number(air, "inlet_relative_humidity_percent"), MediumIn = Number(inputs["medium"], "inlet_temperature_c") };
-            product["performance"] = Performance(duty, first, flow);
+            product["performance"] = Performance(duties[primary], first, flow);
             product["meets_requirements"] = first.Meets;
             product["target_margin_percent"] = R(first.Margin, 1);
         }
