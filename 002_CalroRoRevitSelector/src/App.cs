@@ -96,6 +96,9 @@ public sealed class Command : IExternalCommand
         }
         catch (Exception error)
         {
+            // A window that failed to read or show is dropped, so the next run opens a new one.
+            current?.Dispose();
+            current = null;
             message = error.Message;
             return Result.Failed;
         }

@@ -335,7 +335,8 @@ public static class RevitWriter
         switch (p.StorageType)
         {
             case StorageType.String:
-                return p.AsString() == value.GetString();
+                // A null JSON string matches the empty string that Write stores for it.
+                return p.AsString() == (value.GetString() ?? "");
             case StorageType.Integer:
                 return p.AsInteger() == value.GetInt32();
             case StorageType.Double:

@@ -12,8 +12,8 @@ namespace CalroRo.RevitSelector
         public FailureProcessingResult PreprocessFailures(FailuresAccessor accessor)
         {
             // Warnings alone, or no failures, give Continue; one error-severity message is enough
-            // to return ProceedWithCommit.
-            return (accessor.GetFailureMessages().Any(f => f.GetSeverity() == FailureSeverity.Error)) ? FailureProcessingResult.ProceedWithCommit : FailureProcessingResult.Continue;
+            // to return ProceedWithRollBack.
+            return (accessor.GetFailureMessages().Any(f => f.GetSeverity() == FailureSeverity.Error)) ? FailureProcessingResult.ProceedWithRollBack : FailureProcessingResult.Continue;
         }
     }
 }

@@ -86,7 +86,8 @@ public sealed class SelectorWindow : WinForms.Form
         BackColor = Color.White;
         string iconPath = Branding.PathFor("gp-technics.ico");
         // The icon is optional; a missing file leaves the default form icon.
-        if (File.Exists(iconPath)) Icon = new Icon(iconPath);
+        Icon? ownIcon = File.Exists(iconPath) ? new Icon(iconPath) : null;
+        if (ownIcon != null) Icon = ownIcon;
         StartPosition = WinForms.FormStartPosition.CenterScreen;
 
         Combo(mode, new[] { "Nakoeler", "Naverwarmer", "Changeover" });
@@ -235,7 +236,7 @@ public sealed class SelectorWindow : WinForms.Form
         Shown += async (_, _) => await Run(async ct => { await api.ConnectAsync(ct); UpdateConnection(); });
         // Closing cancels any running operation and disposes the external event, the client and
         // the branding images.
-        FormClosed += (_, _) => { operation?.Cancel(); externalEvent?.Dispose(); api.Dispose(); brand.Image?.Dispose(); Icon?.Dispose(); };
+        FormClosed += (_, _) => { operation?.Cancel(); externalEvent?.Dispose(); api.Dispose(); brand.Image?.Dispose(); ownIcon?.Dispose(); };
         ConfigureDuties();
         SetBusy(false);
         SetStatus("Selecteer een kanaal of voer de ontwerpcondities in.");
@@ -665,11 +666,11 @@ public sealed class SelectorWindow : WinForms.Form
     }
 
     /// <summary>
-    /// A missing or null value gives "—". Numbers get up to three decimals in the current culture;
-    /// 2.5 shows as "2,5 kW" under a Dutch culture.
+    /// A missing or null value, or no object to read it from, gives "—". Numbers get up to three
+    /// decimals in the current culture; 2.5 shows as "2,5 kW" under a Dutch culture.
     /// </summary>
     private static string Value(JsonElement p, string key, string unit) =>
-        !p.TryGetProperty(key, out var v) || v.ValueKind == JsonValueKind.Null ? "—" :
+        p.ValueKind != JsonValueKind.Object || !p.TryGetProperty(key, out var v) || v.ValueKind == JsonValueKind.Null ? "—" :
         v.ValueKind == JsonValueKind.Number ? v.GetDouble().ToString("0.###", CultureInfo.CurrentCulture) + " " + unit : v.ToString();
 
     private static string Performance(JsonElement p) =>
@@ -851,10 +852,10 @@ public sealed class SelectorWindow : WinForms.Form
             foreach (string name in new[] { "cooling", "heating" })
             {
                 JsonElement d = i.GetProperty("duties").GetProperty(name);
-                text += (name == "cooling" ? "Koeling" : "Verwarming") + "\r\n" + DutyDesign(d.GetProperty("air"), d.GetProperty("medium"), d.GetProperty("target"), d.GetProperty("limits"));
+                text += (name == "cooling" ? "Koeling" : "Verwarming") + "\r\n" + DutyDesign(d.GetProperty("air"), d.GetProperty("medium"), d.GetProperty("target"), Optional(d, "limits"));
             }
         }
-        else text += DutyDesign(i.GetProperty("air"), i.GetProperty("medium"), i.GetProperty("target"), i.GetProperty("limits"));
+        else text += DutyDesign(i.GetProperty("air"), i.GetProperty("medium"), i.GetProperty("target"), Optional(i, "limits"));
         return text;
     }
 

@@ -47,6 +47,47 @@ public class StartupTests
         Assert.Equal(800, Math.Round(Field("flow"), 2));
         window.Close();
     }
+
+    [Fact]
+    public void AFailedReadOrAClosedWindowWithoutItsIconStillLetsTheCommandOpenTheWindow()
+    {
+        string message = null;
+        var ui = new UIApplication(new RevitApplication());
+        using var host = new System.Windows.Forms.Form();
+        ui.MainWindowHandle = host.Handle;
+        var document = ui.OpenAndActivateDocument(Path.Combine(Paths.Root, "stubs", "RevitHost", "sample.rvt")).Document;
+        var ducts = new FilteredElementCollector(document).OfClass(typeof(Duct)).ToList();
+        var rectangular = ducts.First(d => d.get_Parameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM) == null);
+        using (var t = new Transaction(document, "debiet")) { t.Start(); rectangular.get_Parameter(BuiltInParameter.RBS_DUCT_FLOW_PARAM).Set(UnitUtils.ConvertToInternalUnits(300000, UnitTypeId.CubicMetersPerHour)); t.Commit(); }
+        var icon = Branding.PathFor("gp-technics.ico");
+        File.Move(icon, icon + ".weg");
+        try
+        {
+            Result Run(Element duct) { ui.ActiveUIDocument.Selection.SetElementIds(new[] { duct.Id }); return new Command().Execute(new ExternalCommandData { Application = ui }, ref message, new ElementSet()); }
+            Assert.Equal(Result.Failed, Run(rectangular));
+            Assert.Equal(Result.Succeeded, Run(ducts.First(d => d != rectangular)));
+            var window = Assert.Single(System.Windows.Forms.Application.OpenForms.OfType<SelectorWindow>());
+            Assert.True(window.Visible);
+            window.Close();
+            Assert.Equal(Result.Succeeded, Run(ducts.First(d => d != rectangular)));
+            var again = Assert.Single(System.Windows.Forms.Application.OpenForms.OfType<SelectorWindow>());
+            Assert.True(again.Visible);
+            again.Close();
+        }
+        finally { File.Move(icon + ".weg", icon); }
+    }
+
+    [Fact]
+    public void TheReviewDescribesConditionsWithoutLimits()
+    {
+        var design = typeof(SelectorWindow).GetMethod("Design", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+        var cooler = System.Text.Json.Nodes.JsonNode.Parse(ApiServer.Request("cooler-rectangular-right").GetRawText()).AsObject();
+        cooler.Remove("limits");
+        var changeover = System.Text.Json.Nodes.JsonNode.Parse(ApiServer.Request("changeover-round-left").GetRawText());
+        changeover["duties"]["heating"]["limits"] = null;
+        foreach (var inputs in new System.Text.Json.Nodes.JsonNode[] { cooler, changeover })
+            Assert.Contains("Max. drukverlies: lucht —", (string)design.Invoke(null, new object[] { JsonDocument.Parse(inputs.ToJsonString()).RootElement }));
+    }
 }
 
 /// <summary>A project in the Revit stand-in with selections made by the API stand-in.</summary>
@@ -92,6 +133,19 @@ public class RevitWriterTests : IClassFixture<ApiServer>
         using var snapshot = JsonDocument.Parse(RevitWriter.ReadSnapshot(unit));
         Assert.Equal(ApiClient.Text(selection.Selection, "selection_id"), ApiClient.Text(snapshot.RootElement, "selection_id"));
         Assert.Equal(4, unit.MEPModel.ConnectorManager.Connectors.Size);
+    }
+
+    [Fact]
+    public void AMappingWithoutTextIsWrittenEmptyAndReadsBack()
+    {
+        var model = new Model(server);
+        var s = model.Select("heater-round-left", 2);
+        var product = System.Text.Json.Nodes.JsonNode.Parse(s.Product.GetRawText());
+        product["bim"]["parameters"].AsArray().First(m => (string)m["name"] == "GP_Medium")["value"] = null;
+        var withoutText = JsonDocument.Parse(product.ToJsonString()).RootElement;
+        var unit = model.Place((s.Selection, withoutText, s.Family), 0);
+        Assert.Equal("", unit.LookupParameter("GP_Medium").AsString());
+        Model.ReadsBack(unit, withoutText);
     }
 
     [Fact]
