@@ -240,8 +240,9 @@ internal static class Setup
         catch (Exception ex)
         {
             // In self-test mode the failure goes to the result file as JSON. Double quotes become
-            // single quotes so the message cannot break the JSON string.
-            if (args.Length == 2 && args[0] == "--self-test") File.WriteAllText(args[1], "{\"passed\":false,\"error\":\"" + ex.Message.Replace("\"", "'") + "\"}");
+            // single quotes, and backslashes and control characters are escaped, so the message
+            // cannot break the JSON string.
+            if (args.Length == 2 && args[0] == "--self-test") File.WriteAllText(args[1], "{\"passed\":false,\"error\":\"" + System.Text.RegularExpressions.Regex.Replace(ex.Message.Replace("\"", "'"), @"[\\\x00-\x1f]", m => "\\u" + ((int)m.Value[0]).ToString("x4")) + "\"}");
             else MessageBox.Show(ex.Message, "GP Technics installatie", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return 1;
         }
@@ -290,7 +291,7 @@ internal static class Setup
                 File.WriteAllText(args[1], "{\"passed\":true,\"checks\":[\"standalone_embedded_payload\",\"payload_sha256\",\"payload_tamper_refused\",\"embedded_manifest_hash_tamper_refused\",\"production_install_fixture\",\"partial_failure_rollback\",\"connection_identity_preserved\",\"pilot_to_production_upgrade_fixture\"],\"fixture_only\":true}");
                 return 0;
             }
-            catch (Exception ex) { File.WriteAllText(args[1], "{\"passed\":false,\"error\":\"" + ex.Message.Replace("\"", "'") + "\"}"); return 1; }
+            catch (Exception ex) { File.WriteAllText(args[1], "{\"passed\":false,\"error\":\"" + System.Text.RegularExpressions.Regex.Replace(ex.Message.Replace("\"", "'"), @"[\\\x00-\x1f]", m => "\\u" + ((int)m.Value[0]).ToString("x4")) + "\"}"); return 1; }
         }
         Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
         // The --pilot switch selects the Pilot URL for the window's install.
