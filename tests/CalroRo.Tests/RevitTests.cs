@@ -29,18 +29,30 @@ public class StartupTests
         Assert.Equal(Result.Cancelled, new Command().Execute(new ExternalCommandData { Application = ui }, ref message, new ElementSet()));
     }
 
+    /// <summary>The sample project open in the Revit stand-in, with a form as its main window.</summary>
+    static UIApplication OpenSample(System.Windows.Forms.Form host)
+    {
+        var ui = new UIApplication(new RevitApplication());
+        ui.MainWindowHandle = host.Handle;
+        ui.OpenAndActivateDocument(Path.Combine(Paths.Root, "stubs", "RevitHost", "sample.rvt"));
+        return ui;
+    }
+
+    static Result RunCommand(UIApplication ui, Element selected)
+    {
+        string message = null;
+        ui.ActiveUIDocument.Selection.SetElementIds(new[] { selected.Id });
+        return new Command().Execute(new ExternalCommandData { Application = ui }, ref message, new ElementSet());
+    }
+
     [Fact]
     public void TheCommandOpensOneSelectorWindowWithTheSelectedDuctsSizeAndFlow()
     {
-        string message = null;
-        var ui = new UIApplication(new RevitApplication());
         using var host = new System.Windows.Forms.Form();
-        ui.MainWindowHandle = host.Handle;
-        var document = ui.OpenAndActivateDocument(Path.Combine(Paths.Root, "stubs", "RevitHost", "sample.rvt")).Document;
-        var round = new FilteredElementCollector(document).OfClass(typeof(Duct)).First(d => d.get_Parameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM) != null);
-        ui.ActiveUIDocument.Selection.SetElementIds(new[] { round.Id });
-        Assert.Equal(Result.Succeeded, new Command().Execute(new ExternalCommandData { Application = ui }, ref message, new ElementSet()));
-        Assert.Equal(Result.Succeeded, new Command().Execute(new ExternalCommandData { Application = ui }, ref message, new ElementSet()));
+        var ui = OpenSample(host);
+        var round = new FilteredElementCollector(ui.ActiveUIDocument.Document).OfClass(typeof(Duct)).First(d => d.get_Parameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM) != null);
+        Assert.Equal(Result.Succeeded, RunCommand(ui, round));
+        Assert.Equal(Result.Succeeded, RunCommand(ui, round));
         var window = Assert.Single(System.Windows.Forms.Application.OpenForms.OfType<SelectorWindow>());
         decimal Field(string name) => ((System.Windows.Forms.NumericUpDown)typeof(SelectorWindow).GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(window)).Value;
         Assert.Equal(315, Math.Round(Field("diameter"), 6));
@@ -51,25 +63,23 @@ public class StartupTests
     [Fact]
     public void AFailedReadOrAClosedWindowWithoutItsIconStillLetsTheCommandOpenTheWindow()
     {
-        string message = null;
-        var ui = new UIApplication(new RevitApplication());
         using var host = new System.Windows.Forms.Form();
-        ui.MainWindowHandle = host.Handle;
-        var document = ui.OpenAndActivateDocument(Path.Combine(Paths.Root, "stubs", "RevitHost", "sample.rvt")).Document;
+        var ui = OpenSample(host);
+        var document = ui.ActiveUIDocument.Document;
         var ducts = new FilteredElementCollector(document).OfClass(typeof(Duct)).ToList();
         var rectangular = ducts.First(d => d.get_Parameter(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM) == null);
+        var round = ducts.First(d => d != rectangular);
         using (var t = new Transaction(document, "debiet")) { t.Start(); rectangular.get_Parameter(BuiltInParameter.RBS_DUCT_FLOW_PARAM).Set(UnitUtils.ConvertToInternalUnits(300000, UnitTypeId.CubicMetersPerHour)); t.Commit(); }
         var icon = Branding.PathFor("gp-technics.ico");
         File.Move(icon, icon + ".weg");
         try
         {
-            Result Run(Element duct) { ui.ActiveUIDocument.Selection.SetElementIds(new[] { duct.Id }); return new Command().Execute(new ExternalCommandData { Application = ui }, ref message, new ElementSet()); }
-            Assert.Equal(Result.Failed, Run(rectangular));
-            Assert.Equal(Result.Succeeded, Run(ducts.First(d => d != rectangular)));
+            Assert.Equal(Result.Failed, RunCommand(ui, rectangular));
+            Assert.Equal(Result.Succeeded, RunCommand(ui, round));
             var window = Assert.Single(System.Windows.Forms.Application.OpenForms.OfType<SelectorWindow>());
             Assert.True(window.Visible);
             window.Close();
-            Assert.Equal(Result.Succeeded, Run(ducts.First(d => d != rectangular)));
+            Assert.Equal(Result.Succeeded, RunCommand(ui, round));
             var again = Assert.Single(System.Windows.Forms.Application.OpenForms.OfType<SelectorWindow>());
             Assert.True(again.Visible);
             again.Close();
