@@ -8,6 +8,7 @@ using System.Linq;
 using System.Security;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 internal static class Setup
@@ -186,8 +187,8 @@ internal static class Setup
         var family = Path.Combine(support, "families");
         // Only backslash and double quote are escaped, which is enough for Windows paths and the
         // two URL constants placed in JSON strings.
-        Func<string, string> j = s => s.Replace("\\", "\\\\").Replace("\"", "\\\"");
-        writes.Add(Path.Combine(support, "settings.json"), Encoding.UTF8.GetBytes("{\"api_url\":\"" + j(api) + "\",\"connection_mode\":\"automatic_installation\",\"family_cache\":\"" + j(family) + "\"}"));
+        Func<string, string> escape = s => s.Replace("\\", "\\\\").Replace("\"", "\\\"");
+        writes.Add(Path.Combine(support, "settings.json"), Encoding.UTF8.GetBytes("{\"api_url\":\"" + escape(api) + "\",\"connection_mode\":\"automatic_installation\",\"family_cache\":\"" + escape(family) + "\"}"));
         var addin = "<?xml version=\"1.0\" encoding=\"utf-8\"?><RevitAddIns><AddIn Type=\"Application\"><Name>GP Technics Duct Selector</Name><Assembly>" + SecurityElement.Escape(Path.Combine(bin, "CalroRo.RevitSelector.dll")) + "</Assembly><AddInId>74a30995-32ef-40da-91a0-c26e0ec4d328</AddInId><FullClassName>CalroRo.RevitSelector.App</FullClassName><VendorId>GARLALIO</VendorId><VendorDescription>GP Technics Luchtbehandeling B.V.</VendorDescription></AddIn></RevitAddIns>";
         writes.Add(Path.Combine(roaming, "Autodesk", "Revit", "Addins", "2027", "CalroRoSelector.addin"), Encoding.UTF8.GetBytes(addin));
         // The folder name is the UTC time as yyyyMMdd-HHmmss, then a dash and 8 hex characters, so
@@ -242,7 +243,7 @@ internal static class Setup
             // In self-test mode the failure goes to the result file as JSON. Double quotes become
             // single quotes, and backslashes and control characters are escaped, so the message
             // cannot break the JSON string.
-            if (args.Length == 2 && args[0] == "--self-test") File.WriteAllText(args[1], "{\"passed\":false,\"error\":\"" + System.Text.RegularExpressions.Regex.Replace(ex.Message.Replace("\"", "'"), @"[\\\x00-\x1f]", m => "\\u" + ((int)m.Value[0]).ToString("x4")) + "\"}");
+            if (args.Length == 2 && args[0] == "--self-test") File.WriteAllText(args[1], "{\"passed\":false,\"error\":\"" + Regex.Replace(ex.Message.Replace("\"", "'"), @"[\\\x00-\x1f]", m => "\\u" + ((int)m.Value[0]).ToString("x4")) + "\"}");
             else MessageBox.Show(ex.Message, "GP Technics installatie", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return 1;
         }
@@ -264,7 +265,7 @@ internal static class Setup
             {
                 Verify();
                 Install(local, roaming, Production, true, false);
-                var bin = Path.Combine(local, "CalroRo", "Revit");
+                var support = Path.Combine(local, "CalroRo", "Revit");
                 var changedManifest = Path.Combine(temp, "altered-manifest.txt");
                 File.WriteAllText(changedManifest, "changed manifest");
                 bool manifestRejected = false; try { VerifySeal(changedManifest); } catch (Exception) { manifestRejected = true; }
@@ -278,20 +279,20 @@ internal static class Setup
                 if (!rejected) throw new Exception("Gewijzigde payload niet geweigerd.");
                 // This file is not one of the install targets; the later checks confirm that
                 // rollback and reinstall leave it as it was.
-                File.WriteAllText(Path.Combine(bin, "connection.dpapi"), "test-only-secret");
-                var settingsBefore = File.ReadAllBytes(Path.Combine(bin, "settings.json"));
+                File.WriteAllText(Path.Combine(support, "connection.dpapi"), "test-only-secret");
+                var settingsBefore = File.ReadAllBytes(Path.Combine(support, "settings.json"));
                 // Only the injected IOException counts as the expected failure, and settings.json
                 // must then match its bytes from before the run.
                 bool failed = false; try { Install(local, roaming, Pilot, true, true); } catch (IOException) { failed = true; }
-                if (!failed || !File.ReadAllBytes(Path.Combine(bin, "settings.json")).SequenceEqual(settingsBefore) || File.ReadAllText(Path.Combine(bin, "connection.dpapi")) != "test-only-secret") throw new Exception("Herstelcontrole mislukt.");
+                if (!failed || !File.ReadAllBytes(Path.Combine(support, "settings.json")).SequenceEqual(settingsBefore) || File.ReadAllText(Path.Combine(support, "connection.dpapi")) != "test-only-secret") throw new Exception("Herstelcontrole mislukt.");
                 Install(local, roaming, Pilot, true, false);
-                if (!File.ReadAllText(Path.Combine(bin, "settings.json")).Contains(Pilot)) throw new Exception("Testomgeving niet ingesteld.");
+                if (!File.ReadAllText(Path.Combine(support, "settings.json")).Contains(Pilot)) throw new Exception("Testomgeving niet ingesteld.");
                 Install(local, roaming, Production, true, false);
-                if (!File.ReadAllText(Path.Combine(bin, "settings.json")).Contains(Production) || File.ReadAllText(Path.Combine(bin, "connection.dpapi")) != "test-only-secret") throw new Exception("Upgrade naar productie mislukt.");
+                if (!File.ReadAllText(Path.Combine(support, "settings.json")).Contains(Production) || File.ReadAllText(Path.Combine(support, "connection.dpapi")) != "test-only-secret") throw new Exception("Upgrade naar productie mislukt.");
                 File.WriteAllText(args[1], "{\"passed\":true,\"checks\":[\"standalone_embedded_payload\",\"payload_sha256\",\"payload_tamper_refused\",\"embedded_manifest_hash_tamper_refused\",\"production_install_fixture\",\"partial_failure_rollback\",\"connection_identity_preserved\",\"pilot_to_production_upgrade_fixture\"],\"fixture_only\":true}");
                 return 0;
             }
-            catch (Exception ex) { File.WriteAllText(args[1], "{\"passed\":false,\"error\":\"" + System.Text.RegularExpressions.Regex.Replace(ex.Message.Replace("\"", "'"), @"[\\\x00-\x1f]", m => "\\u" + ((int)m.Value[0]).ToString("x4")) + "\"}"); return 1; }
+            catch (Exception ex) { File.WriteAllText(args[1], "{\"passed\":false,\"error\":\"" + Regex.Replace(ex.Message.Replace("\"", "'"), @"[\\\x00-\x1f]", m => "\\u" + ((int)m.Value[0]).ToString("x4")) + "\"}"); return 1; }
         }
         Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
         // The --pilot switch selects the Pilot URL for the window's install.

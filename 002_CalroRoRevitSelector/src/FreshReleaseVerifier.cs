@@ -21,7 +21,7 @@ public static class FreshReleaseVerifier
     public static void WarningControls(string root,string dir)
     {
         var reports=new System.Collections.Generic.List<object>();
-        int with=0,heating=0;MethodInfo warning=typeof(SelectorWindow).GetMethod("WarningText",BindingFlags.Static|BindingFlags.NonPublic);
+        int withWarnings=0,heating=0;MethodInfo warning=typeof(SelectorWindow).GetMethod("WarningText",BindingFlags.Static|BindingFlags.NonPublic);
         foreach(string path in Directory.GetFiles(Path.Combine(root,"examples"),"*-response.json"))
         {
             using JsonDocument doc=JsonDocument.Parse(File.ReadAllText(path));var response=doc.RootElement;if(ApiClient.Text(response,"status")!="matched")continue;
@@ -38,7 +38,7 @@ public static class FreshReleaseVerifier
                 if(details.Text.Contains("WAARSCHUWING")!=expected)throw new Exception("Visible result warning differs from the API: "+path);
                 if(expected)
                 {
-                    with++;
+                    withWarnings++;
                     if(!details.Text.Contains("Luchtsnelheid over de batterij:")||!details.Text.Contains("Verlaag het luchtdebiet of kies een grotere batterij."))throw new Exception("Dutch advisory missing: "+path);
                     if(ApiClient.Text(response.GetProperty("inputs"),"primary_duty")=="heating")heating++;
                 }
@@ -51,8 +51,8 @@ public static class FreshReleaseVerifier
         // Null, numeric and blank entries are dropped, but unrecognised text must still be shown.
         using(JsonDocument doc=JsonDocument.Parse("{\"warnings\":[null,42,\"\",\"Unrecognised server advice\"]}")) if(!((string)warning.Invoke(null,new object[]{doc.RootElement})).Contains("Unrecognised server advice"))throw new Exception("Unknown advice lost.");
         // At least one warning overall and one on a heating-primary selection are required.
-        if(with==0||heating==0)throw new Exception("Cooling and heating-primary warning evidence required.");
-        Write(dir,"warning-controls-report.json",new{passed=true,results=reports.Count,with_warnings=with,heating_advisories=heating,distinct_dynamic_strings=4,phrases=reports,method="Actual compiled SelectorWindow controls with fresh server JSON; unshown forms. Visible UI checked separately."});
+        if(withWarnings==0||heating==0)throw new Exception("Cooling and heating-primary warning evidence required.");
+        Write(dir,"warning-controls-report.json",new{passed=true,results=reports.Count,with_warnings=withWarnings,heating_advisories=heating,distinct_dynamic_strings=4,phrases=reports,method="Actual compiled SelectorWindow controls with fresh server JSON; unshown forms. Visible UI checked separately."});
     }
     private static Connector[] Ports(FamilyInstance unit,Domain domain)=>unit.MEPModel.ConnectorManager.Connectors.Cast<Connector>().Where(c=>c.Domain==domain).ToArray();
     /// <summary>
@@ -104,7 +104,7 @@ public static class FreshReleaseVerifier
             foreach(string model in new[]{"AHK","ACK","CH-W","CC-W"})foreach(string side in new[]{"left","right"})foreach(int orientation in new[]{1,-1})
             {
                 string stem=(model=="AHK"?"heater-rectangular":model=="ACK"?"cooler-rectangular":model=="CH-W"?"heater-round":"cooler-round")+"-"+side;
-                using JsonDocument doc2=JsonDocument.Parse(File.ReadAllText(Path.Combine(root,"examples",stem+"-response.json")));var response=doc2.RootElement;var result=response.GetProperty("results")[0];
+                using JsonDocument exampleDocument=JsonDocument.Parse(File.ReadAllText(Path.Combine(root,"examples",stem+"-response.json")));var response=exampleDocument.RootElement;var result=response.GetProperty("results")[0];
                 // Each case is placed 20 ft further along Y, so the 16 units run from Y=0 to Y=300
                 // ft and their ducts do not meet.
                 var unit=RevitWriter.Apply(doc,response,result,Path.Combine(root,"families",model+".rfa"),null,new XYZ(0,reports.Count*20,0),level,CancellationToken.None);
@@ -156,11 +156,11 @@ public static class FreshReleaseVerifier
     {
         // The review opens only when the variable is exactly "1".
         if(Environment.GetEnvironmentVariable("GP_REVIT_SHOW_LIVE_REVIEW")!="1")return;
-        UIDocument ui2=ui.OpenAndActivateDocument(Path.Combine(dir,"GP-Technics-changeover-demo.rvt"));
+        UIDocument uiDocument=ui.OpenAndActivateDocument(Path.Combine(dir,"GP-Technics-changeover-demo.rvt"));
         // This throws if the demo has no GP unit of model ACK.
-        FamilyInstance unit=new FilteredElementCollector(ui2.Document).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().First(u=>RevitWriter.IsGpUnit(u)&&ParameterRegistry.Find(u,"GP_Model")?.AsString()=="ACK");
-        ui2.Selection.SetElementIds(new[]{unit.Id});string before=RevitWriter.ReadSnapshot(unit);
-        var handler=new SelectorHandler(ui2.Document);var ext=ExternalEvent.Create(handler);var window=new SelectorWindow(handler,ext,Settings.Load());handler.Window=window;window.ReadElement(unit);
+        FamilyInstance unit=new FilteredElementCollector(uiDocument.Document).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().First(u=>RevitWriter.IsGpUnit(u)&&ParameterRegistry.Find(u,"GP_Model")?.AsString()=="ACK");
+        uiDocument.Selection.SetElementIds(new[]{unit.Id});string before=RevitWriter.ReadSnapshot(unit);
+        var handler=new SelectorHandler(uiDocument.Document);var ext=ExternalEvent.Create(handler);var window=new SelectorWindow(handler,ext,Settings.Load());handler.Window=window;window.ReadElement(unit);
         // The examples folder is looked up beside the output folder, under its parent.
         using(JsonDocument request=JsonDocument.Parse(File.ReadAllText(Path.Combine(Path.GetDirectoryName(dir),"examples","cooler-high-face-velocity-request.json"))))
             typeof(SelectorWindow).GetMethod("ReadInputs",Private).Invoke(window,new object[]{request.RootElement});

@@ -90,11 +90,10 @@ namespace CalroRo.RevitSelector
                     if (!freshRelease) node["recommended"] = results[0].DeepClone();
                     using (JsonDocument d = JsonDocument.Parse(node.ToJsonString()))
                     {
-                        var root2 = d.RootElement;
                         // Clone gives an element that stays valid after the JsonDocument is
                         // disposed at the end of this block. fresh is stored in first and reused
                         // long after, so dropping the Clone would leave dangling elements.
-                        var fresh = root2.Clone();
+                        var fresh = d.RootElement.Clone();
                         var result = fresh.GetProperty("results")[0];
                         string family = ApiClient.Text(result, "family");
                         // Keep identical deterministic historical examples as selecting families,
@@ -171,8 +170,8 @@ namespace CalroRo.RevitSelector
                 Readback(sibling, single.Item2);
                 if (RevitWriter.ReadSnapshot(sibling) != beforeSibling) throw new Exception("Sibling changed after row/circuit update.");
                 validations.Add("rows_circuits_update_isolated");
-                var single2 = first.First(x => ApiClient.Text(x.Item2, "family") == "ACK" && ApiClient.Text(x.Item1.GetProperty("inputs"), "mode") == "cooler");
-                RevitWriter.Apply(doc, single2.Item1, single2.Item2, single2.Item3, single.Item4);
+                var singleDuty = first.First(x => ApiClient.Text(x.Item2, "family") == "ACK" && ApiClient.Text(x.Item1.GetProperty("inputs"), "mode") == "cooler");
+                RevitWriter.Apply(doc, singleDuty.Item1, singleDuty.Item2, singleDuty.Item3, single.Item4);
                 // After a single-duty update, no cooling or heating seasonal parameter may keep a
                 // value from the changeover selection.
                 foreach (var parameter in ParameterRegistry.Instances.Where(p => p.Name.StartsWith("GP_Cooling_") || p.Name.StartsWith("GP_Heating_")))
@@ -181,14 +180,14 @@ namespace CalroRo.RevitSelector
 
                 int beforeCount = new FilteredElementCollector(doc).GetElementCount();
                 string beforeSnapshot = RevitWriter.ReadSnapshot(single.Item4);
-                var missing = System.Text.Json.Nodes.JsonNode.Parse(single2.Item1.GetRawText());
-                var missingResults = missing["results"][0]["bim"]["parameters"].AsArray();
-                missingResults.Add(new System.Text.Json.Nodes.JsonObject { ["name"] = "GP_Intentionally_Missing_Test_Parameter", ["unit"] = "number", ["value"] = 123 });
-                ExpectFailure(() => { using JsonDocument d = JsonDocument.Parse(missing.ToJsonString()); RevitWriter.Apply(doc, d.RootElement, d.RootElement.GetProperty("results")[0], single2.Item3, single.Item4); }, e => e.Message.Contains("GP_Intentionally_Missing_Test_Parameter"));
+                var missing = System.Text.Json.Nodes.JsonNode.Parse(singleDuty.Item1.GetRawText());
+                var missingParameters = missing["results"][0]["bim"]["parameters"].AsArray();
+                missingParameters.Add(new System.Text.Json.Nodes.JsonObject { ["name"] = "GP_Intentionally_Missing_Test_Parameter", ["unit"] = "number", ["value"] = 123 });
+                ExpectFailure(() => { using JsonDocument d = JsonDocument.Parse(missing.ToJsonString()); RevitWriter.Apply(doc, d.RootElement, d.RootElement.GetProperty("results")[0], singleDuty.Item3, single.Item4); }, e => e.Message.Contains("GP_Intentionally_Missing_Test_Parameter"));
                 if (beforeCount != new FilteredElementCollector(doc).GetElementCount() || beforeSnapshot != RevitWriter.ReadSnapshot(single.Item4)) throw new Exception("Failure did not roll back.");
                 validations.Add("missing_parameter_failure_rolls_back_entire_update");
 
-                var flowChanged = System.Text.Json.Nodes.JsonNode.Parse(single2.Item2.GetRawText());
+                var flowChanged = System.Text.Json.Nodes.JsonNode.Parse(singleDuty.Item2.GetRawText());
                 bool changedAirFlow = false;
                 // Only the product's air flow changes (+100 m3/h), so it disagrees with the
                 // unchanged response passed alongside it, and Apply must refuse with a message
@@ -196,14 +195,14 @@ namespace CalroRo.RevitSelector
                 foreach (var mapping in flowChanged["bim"]["parameters"].AsArray()) if (mapping["name"].GetValue<string>() == "GP_Air_Flow") { mapping["value"] = mapping["value"].GetValue<double>() + 100.0; changedAirFlow = true; }
                 // With no GP_Air_Flow mapping, one is added from performance plus 100; for
                 // example, 1500 becomes 1600 m3/h.
-                if (!changedAirFlow) flowChanged["bim"]["parameters"].AsArray().Add(new System.Text.Json.Nodes.JsonObject { ["name"] = "GP_Air_Flow", ["unit"] = "m3_h", ["value"] = single2.Item2.GetProperty("performance").GetProperty("air_flow_m3_h").GetDouble() + 100 });
+                if (!changedAirFlow) flowChanged["bim"]["parameters"].AsArray().Add(new System.Text.Json.Nodes.JsonObject { ["name"] = "GP_Air_Flow", ["unit"] = "m3_h", ["value"] = singleDuty.Item2.GetProperty("performance").GetProperty("air_flow_m3_h").GetDouble() + 100 });
                 using (var json = JsonDocument.Parse(flowChanged.ToJsonString()))
-                    ExpectFailure(() => RevitWriter.Apply(doc, single2.Item1, json.RootElement, single2.Item3, single.Item4), e => e.Message.Contains("Ontwerpdebiet"));
-                var readOnly = System.Text.Json.Nodes.JsonNode.Parse(single2.Item2.GetRawText());
+                    ExpectFailure(() => RevitWriter.Apply(doc, singleDuty.Item1, json.RootElement, singleDuty.Item3, single.Item4), e => e.Message.Contains("Ontwerpdebiet"));
+                var readOnly = System.Text.Json.Nodes.JsonNode.Parse(singleDuty.Item2.GetRawText());
                 var readOnlyMapping = readOnly["bim"]["parameters"].AsArray().FirstOrDefault(m => m["name"].GetValue<string>() == "NLRS_M_c01_debiet");
                 if (readOnlyMapping != null) readOnlyMapping["value"] = 1; else readOnly["bim"]["parameters"].AsArray().Add(new System.Text.Json.Nodes.JsonObject { ["name"] = "NLRS_M_c01_debiet", ["unit"] = "m3_h", ["value"] = 1 });
                 using (var json = JsonDocument.Parse(readOnly.ToJsonString()))
-                    ExpectFailure(() => RevitWriter.Apply(doc, single2.Item1, json.RootElement, single2.Item3, single.Item4), e => e.Message.Contains("NLRS_M_c01_debiet"));
+                    ExpectFailure(() => RevitWriter.Apply(doc, singleDuty.Item1, json.RootElement, singleDuty.Item3, single.Item4), e => e.Message.Contains("NLRS_M_c01_debiet"));
                 // beforeCount and beforeSnapshot are still the ones taken before the
                 // missing-parameter test. This only holds while no Apply succeeds between there
                 // and here, so a passing update inserted in between would break both comparisons.
@@ -215,32 +214,32 @@ namespace CalroRo.RevitSelector
                     // The token is cancelled before the call, so Apply must stop with
                     // OperationCanceledException and leave the instance as it was.
                     cancel.Cancel();
-                    ExpectFailure(() => RevitWriter.Apply(doc, single2.Item1, single2.Item2, single2.Item3, single.Item4, null, null, cancel.Token), e => e is OperationCanceledException);
+                    ExpectFailure(() => RevitWriter.Apply(doc, singleDuty.Item1, singleDuty.Item2, singleDuty.Item3, single.Item4, null, null, cancel.Token), e => e is OperationCanceledException);
                 }
                 if (beforeSnapshot != RevitWriter.ReadSnapshot(single.Item4)) throw new Exception("Cancelled update mutated instance.");
                 validations.Add("cancelled_update_preserves_model");
 
-                var checksumChanged = System.Text.Json.Nodes.JsonNode.Parse(single2.Item2.GetRawText());
+                var checksumChanged = System.Text.Json.Nodes.JsonNode.Parse(singleDuty.Item2.GetRawText());
                 checksumChanged["bim"]["sha256"] = new string('0', 64);
                 using (var json = JsonDocument.Parse(checksumChanged.ToJsonString()))
-                    ExpectFailure(() => RevitWriter.Apply(doc, single2.Item1, json.RootElement, single2.Item3, null, new XYZ(-16, 0, 0), level), e => e.Message.Contains("modelchecksum"));
+                    ExpectFailure(() => RevitWriter.Apply(doc, singleDuty.Item1, json.RootElement, singleDuty.Item3, null, new XYZ(-16, 0, 0), level), e => e.Message.Contains("modelchecksum"));
                 validations.Add("checksum_mismatch_refused");
 
-                var releaseMismatch = System.Text.Json.Nodes.JsonNode.Parse(single2.Item2.GetRawText());
+                var releaseMismatch = System.Text.Json.Nodes.JsonNode.Parse(singleDuty.Item2.GetRawText());
                 releaseMismatch["bim"]["release"] = "wrong-release";
                 using (var json = JsonDocument.Parse(releaseMismatch.ToJsonString()))
-                    ExpectFailure(() => RevitWriter.Apply(doc, single2.Item1, json.RootElement, single2.Item3, single.Item4), e => e.Message.Contains("modelrelease"));
+                    ExpectFailure(() => RevitWriter.Apply(doc, singleDuty.Item1, json.RootElement, singleDuty.Item3, single.Item4), e => e.Message.Contains("modelrelease"));
                 validations.Add("wrong_loaded_release_refused");
 
-                var unavailable = System.Text.Json.Nodes.JsonNode.Parse(single2.Item2.GetRawText());
+                var unavailable = System.Text.Json.Nodes.JsonNode.Parse(singleDuty.Item2.GetRawText());
                 unavailable["bim"]["status"] = "unavailable";
                 using (var json = JsonDocument.Parse(unavailable.ToJsonString()))
-                    ExpectFailure(() => RevitWriter.Apply(doc, single2.Item1, json.RootElement, single2.Item3, single.Item4), e => e.Message.Contains("Onbeschikbaar model"));
+                    ExpectFailure(() => RevitWriter.Apply(doc, singleDuty.Item1, json.RootElement, singleDuty.Item3, single.Item4), e => e.Message.Contains("Onbeschikbaar model"));
                 using (Document otherDocument = ui.Application.NewProjectDocument(UnitSystem.Imperial))
                 {
                     // A target belonging to another document must be refused. The second document
                     // is closed unsaved in finally even when the expectation fails.
-                    try { ExpectFailure(() => RevitWriter.Apply(otherDocument, single2.Item1, single2.Item2, single2.Item3, single.Item4), e => e.Message.Contains("in dit project")); }
+                    try { ExpectFailure(() => RevitWriter.Apply(otherDocument, singleDuty.Item1, singleDuty.Item2, singleDuty.Item3, single.Item4), e => e.Message.Contains("in dit project")); }
                     finally { otherDocument.Close(false); }
                 }
                 if (beforeSnapshot != RevitWriter.ReadSnapshot(single.Item4)) throw new Exception("Unavailable BIM or other-document failure mutated instance.");
@@ -285,14 +284,14 @@ namespace CalroRo.RevitSelector
                 {
                     t.Start(); single.Item4.Pinned = true; t.Commit();
                 }
-                ExpectFailure(() => RevitWriter.Apply(doc, single2.Item1, single2.Item2, single2.Item3, single.Item4), e => e.Message.Contains("niet-vastgezette"));
+                ExpectFailure(() => RevitWriter.Apply(doc, singleDuty.Item1, singleDuty.Item2, singleDuty.Item3, single.Item4), e => e.Message.Contains("niet-vastgezette"));
                 // The pin is cleared so the following cancellation test fails for cancellation
                 // rather than for the pin, and the project is saved unpinned.
                 using (Transaction t = new Transaction(doc, "Controle herstellen")) { t.Start(); single.Item4.Pinned = false; t.Commit(); }
                 validations.Add("pinned_instance_refused");
 
                 string beforeCancel = RevitWriter.ReadSnapshot(single.Item4);
-                ExpectFailure(() => RevitWriter.Apply(doc, single2.Item1, single2.Item2, single2.Item3, single.Item4, null, null, new CancellationToken(true)), e => e is OperationCanceledException);
+                ExpectFailure(() => RevitWriter.Apply(doc, singleDuty.Item1, singleDuty.Item2, singleDuty.Item3, single.Item4, null, null, new CancellationToken(true)), e => e is OperationCanceledException);
                 if (beforeCancel != RevitWriter.ReadSnapshot(single.Item4)) throw new Exception("Cancelled operation changed the unit.");
                 validations.Add("cancelled_operation_preserves_instance");
                 // The key is UniqueId because it survives save and reopen. The count is every
@@ -444,10 +443,10 @@ namespace CalroRo.RevitSelector
                         // stops preparation.
                         doc.Regenerate();
                         if (tx.Commit() != TransactionStatus.Committed) throw new Exception("Family preparation rejected.");
-                        foreach (var original2 in originalSharedGuids)
+                        foreach (var sharedGuid in originalSharedGuids)
                         {
-                            var current = manager.Parameters.Cast<FamilyParameter>().Single(x => x.Definition.Name == original2.Key);
-                            if (!current.IsShared || current.GUID != original2.Value) throw new Exception("Original GUID changed: " + original2.Key);
+                            var current = manager.Parameters.Cast<FamilyParameter>().Single(x => x.Definition.Name == sharedGuid.Key);
+                            if (!current.IsShared || current.GUID != sharedGuid.Value) throw new Exception("Original GUID changed: " + sharedGuid.Key);
                         }
                         doc.SaveAs(path, new SaveAsOptions { OverwriteExistingFile = true, MaximumBackups = 1 });
                         prepared.Add(new { series, release = Release, activation = "project_instance_binding", selector_parameters = definitions.Values.Length, replaced_identical_overrides = removedOverrides, original_shared_parameters_preserved = originalSharedGuids.Count, original_sha256 = original, change = "Accepted geometry formulas preserved; CH-W validity warning extended to 26 circuits" });

@@ -191,8 +191,8 @@ public static class RevitWriter
                     if (!document.LoadFamily(familyPath, new FamilyOptions(), out family) || family is null) throw new InvalidOperationException("Kan GP Technics model niet laden.");
                     // The first type of a newly loaded family must carry the release before the
                     // family is stamped with hash and release.
-                    var version=family.GetFamilySymbolIds().Select(document.GetElement).Cast<FamilySymbol>().First();
-                    if (version.get_Parameter(ParameterRegistry.ReleaseGuid)?.AsString() != release) throw new InvalidOperationException("De family is niet voorbereid voor deze release.");
+                    var firstType=family.GetFamilySymbolIds().Select(document.GetElement).Cast<FamilySymbol>().First();
+                    if (firstType.get_Parameter(ParameterRegistry.ReleaseGuid)?.AsString() != release) throw new InvalidOperationException("De family is niet voorbereid voor deze release.");
                     // This stamp is what later runs compare against. A family loaded without it is
                     // refused below.
                     Store(family,FamilySchemaId,"CalroRoFamilyRelease",JsonSerializer.Serialize(new { sha256=hash,release }));

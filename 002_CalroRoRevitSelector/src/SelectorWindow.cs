@@ -152,8 +152,8 @@ public sealed class SelectorWindow : WinForms.Form
         accessories.ColumnStyles.Add(new WinForms.ColumnStyle(WinForms.SizeType.Percent, 100F));
         // The row heights add up to 338, the panel's fixed height. When the window is short,
         // accessoryPanel scrolls.
-        foreach (int height in new[] { 28, 66, 28, 108, 108 })
-            accessories.RowStyles.Add(new WinForms.RowStyle(WinForms.SizeType.Absolute, height));
+        foreach (int rowHeight in new[] { 28, 66, 28, 108, 108 })
+            accessories.RowStyles.Add(new WinForms.RowStyle(WinForms.SizeType.Absolute, rowHeight));
         var sectionFont = new Font(Font, FontStyle.Bold);
         accessories.Controls.Add(new WinForms.Label { Text = "Referentielucht", Font = sectionFont, Dock = WinForms.DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }, 0, 0);
         var reference = new WinForms.TableLayoutPanel { Dock = WinForms.DockStyle.Fill, ColumnCount = 3, RowCount = 2, Margin = WinForms.Padding.Empty };
