@@ -17,10 +17,10 @@ public sealed class DutyControls
         WaterIn = SelectorWindow.Number(6, -60, 200, 2);
         WaterOut = SelectorWindow.Number(12, -60, 200, 2);
         Target = SelectorWindow.Number(16, -50, 100, 3);
-        AirDrop = SelectorWindow.Number(50, (decimal)0.01, 10000, 2);
-        WaterDrop = SelectorWindow.Number(30, (decimal)0.01, 1000, 2);
-        VelocityMin = SelectorWindow.Number((decimal)0.5, 0, 30, 2);
-        VelocityMax = SelectorWindow.Number((decimal)5, (decimal)0.01, 30, 2);
+        AirDrop = SelectorWindow.Number(50, 0.01M, 10000, 2);
+        WaterDrop = SelectorWindow.Number(30, 0.01M, 1000, 2);
+        VelocityMin = SelectorWindow.Number(0.5M, 0, 30, 2);
+        VelocityMax = SelectorWindow.Number(5, 0.01M, 30, 2);
         Reynolds = SelectorWindow.Number(0, 0, 10000000, 0);
         Reserve = SelectorWindow.Number(0, 0, 1000, 2);
         TargetKind = new ComboBox(); Solve = new CheckBox { Text = "Medium uittrede berekenen", Checked = false, AutoSize = true };
@@ -50,7 +50,7 @@ public sealed class DutyControls
             // Index 1 is power in kW, otherwise outlet temperature in °C. NumericUpDown clamps
             // Value into the new range, so -5 °C becomes 0.001 kW. The range only changes on a
             // selection change after this handler is attached.
-            Target.Minimum = TargetKind.SelectedIndex == 1 ? (decimal)0.001 : -50;
+            Target.Minimum = TargetKind.SelectedIndex == 1 ? 0.001M : -50;
             Target.Maximum = TargetKind.SelectedIndex == 1 ? 10000 : 100;
         };
         WaterOut.Enabled = !Solve.Checked;
@@ -89,7 +89,7 @@ public sealed class DutyControls
     /// </summary>
     public void Read(JsonElement air, JsonElement medium, JsonElement target, JsonElement limits)
     {
-        AirDrop.Value = 50; WaterDrop.Value = 30; VelocityMin.Value = (decimal)0.5; VelocityMax.Value = 5; Reynolds.Value = 0; Reserve.Value = 0;
+        AirDrop.Value = 50; WaterDrop.Value = 30; VelocityMin.Value = 0.5M; VelocityMax.Value = 5; Reynolds.Value = 0; Reserve.Value = 0;
         SelectorWindow.Assign(Air, air.GetProperty("inlet_temperature_c").GetDouble());
         SelectorWindow.Assign(Rh, air.GetProperty("inlet_relative_humidity_percent").GetDouble());
         SelectorWindow.Assign(WaterIn, medium.GetProperty("inlet_temperature_c").GetDouble());

@@ -245,7 +245,7 @@ namespace CalroRo.RevitSelector
                 if (beforeSnapshot != RevitWriter.ReadSnapshot(single.Item4)) throw new Exception("Unavailable BIM or other-document failure mutated instance.");
                 validations.Add("unavailable_bim_and_target_from_another_document_refused");
 
-                var historicalGuid = new Guid("4a643d16-cf96-4c67-a962-0a0963a879ae");
+                var historicalGuid = RevitWriter.OldSchemaId;
                 // Schemas are identified by GUID. If one is already registered in this session it
                 // is reused; otherwise an equivalent one is built with the same name and field.
                 var historicalSchema = Autodesk.Revit.DB.ExtensibleStorage.Schema.Lookup(historicalGuid);
@@ -264,7 +264,7 @@ namespace CalroRo.RevitSelector
                     // The entity under the other schema is removed so that ReadSnapshot can only
                     // find the historical entity, which the check below expects. Entity changes
                     // need this open transaction.
-                    sibling.DeleteEntity(Autodesk.Revit.DB.ExtensibleStorage.Schema.Lookup(new Guid("7c9e50e5-5ad9-4a33-bc72-9b8e07da1795")));
+                    sibling.DeleteEntity(Autodesk.Revit.DB.ExtensibleStorage.Schema.Lookup(RevitWriter.SchemaId));
                     var e = new Autodesk.Revit.DB.ExtensibleStorage.Entity(historicalSchema);
                     e.Set<string>(historicalSchema.GetField("SnapshotJson"), historicalSnapshot);
                     sibling.SetEntity(e);
@@ -417,7 +417,7 @@ namespace CalroRo.RevitSelector
                         try
                         {
                             app.SharedParametersFilename = Path.Combine(Path.GetDirectoryName(typeof(IntegrationVerifier).Assembly.Location), "GP-Family-Parameters.txt");
-                            var releaseDefinition = (ExternalDefinition)app.OpenSharedParameterFile().Groups["GP Family"].Definitions["GP_Family_Release"];
+                            var releaseDefinition = (ExternalDefinition)app.OpenSharedParameterFile().Groups["GP Family"].Definitions[ParameterRegistry.ReleaseName];
                             // An existing release parameter is reused by GUID. Otherwise a type
                             // parameter is added in the Data group.
                             releaseParameter = manager.Parameters.Cast<FamilyParameter>().FirstOrDefault(p => p.IsShared && p.GUID == ParameterRegistry.ReleaseGuid) ?? AddRelease(manager, releaseDefinition);

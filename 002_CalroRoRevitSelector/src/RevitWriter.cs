@@ -68,8 +68,8 @@ public static class RevitWriter
         using var stored = JsonDocument.Parse(raw); if (ApiClient.Text(stored.RootElement, "sha256") != hash || ApiClient.Text(stored.RootElement, "release") != release) throw new InvalidOperationException("Een andere modelrelease is geladen. Gebruik een nieuw project of voer eerst een expliciete family-upgrade uit.");
     }
 
-    private static readonly Guid OldSchemaId=new("4a643d16-cf96-4c67-a962-0a0963a879ae");
-    private static readonly Guid SchemaId=new("7c9e50e5-5ad9-4a33-bc72-9b8e07da1795");
+    internal static readonly Guid OldSchemaId=new("4a643d16-cf96-4c67-a962-0a0963a879ae");
+    internal static readonly Guid SchemaId=new("7c9e50e5-5ad9-4a33-bc72-9b8e07da1795");
     private static readonly Guid FamilySchemaId=new("a13592b7-5f0d-43ad-b46c-022980704506");
     private static readonly Dictionary<string, HashSet<string>> TypeNamesByHash=new();
     private static readonly Dictionary<string,string> ReleaseByHash=new();
