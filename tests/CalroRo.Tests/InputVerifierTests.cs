@@ -40,9 +40,9 @@ static class Paths
         get
         {
             var directory = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(directory, "002_CalroRoRevitSelector"))) directory = Path.GetDirectoryName(directory);
+            while (!Directory.Exists(Path.Combine(directory, "CalroRo.RevitSelector"))) directory = Path.GetDirectoryName(directory);
             return directory;
         }
     }
-    public static string Addin => Path.Combine(Root, "002_CalroRoRevitSelector");
+    public static string Addin => Path.Combine(Root, "CalroRo.RevitSelector");
 }
