@@ -48,7 +48,7 @@ namespace CalroRo.RevitSelector
                     level = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().FirstOrDefault() ?? Level.Create(doc, 0);
                     t.Commit();
                 }
-                var first = new List<Tuple<JsonElement, JsonElement, string, FamilyInstance>>();
+                var placements = new List<Tuple<JsonElement, JsonElement, string, FamilyInstance>>();
                 // Files are sorted so placement order, and therefore each X offset, is the same on
                 // every run.
                 foreach (string path in Directory.GetFiles(Path.Combine(root, "examples"), "*-response.json").OrderBy(p => p))
@@ -91,8 +91,8 @@ namespace CalroRo.RevitSelector
                     using (JsonDocument d = JsonDocument.Parse(node.ToJsonString()))
                     {
                         // Clone gives an element that stays valid after the JsonDocument is
-                        // disposed at the end of this block. fresh is stored in first and reused
-                        // long after, so dropping the Clone would leave dangling elements.
+                        // disposed at the end of this block. fresh is stored in placements and
+                        // reused long after, so dropping the Clone would leave dangling elements.
                         var fresh = d.RootElement.Clone();
                         var result = fresh.GetProperty("results")[0];
                         string family = ApiClient.Text(result, "family");
@@ -107,7 +107,7 @@ namespace CalroRo.RevitSelector
                         // slot.
                         var placedUnit = RevitWriter.Apply(doc, fresh, result, families[family].Path, null, new XYZ(placed.Count * 8, 0, 0), level);
                         var readback = Readback(placedUnit, result);
-                        first.Add(Tuple.Create(fresh, result, families[family].Path, placedUnit));
+                        placements.Add(Tuple.Create(fresh, result, families[family].Path, placedUnit));
                         placed.Add(new
                         {
                             example = Path.GetFileName(path), family,
@@ -126,7 +126,7 @@ namespace CalroRo.RevitSelector
                 Write(directory, "revit-integration-progress.json", new { status = "running", phase = "update_and_rollback_checks", placed = placed.Count });
                 // First throws if no placed ACK changeover example exists; the remaining checks
                 // need one.
-                var single = first.First(x => ApiClient.Text(x.Item2, "family") == "ACK" && ApiClient.Text(x.Item1.GetProperty("inputs"), "mode") == "changeover");
+                var single = placements.First(x => ApiClient.Text(x.Item2, "family") == "ACK" && ApiClient.Text(x.Item1.GetProperty("inputs"), "mode") == "changeover");
                 // x = -8 keeps the sibling clear of the placed row, which starts at x = 0.
                 var sibling = RevitWriter.Apply(doc, single.Item1, single.Item2, single.Item3, null, new XYZ(-8, 0, 0), level);
                 // Applying identical selection values must reuse the existing FamilySymbol rather
@@ -135,7 +135,7 @@ namespace CalroRo.RevitSelector
                 string beforeSibling = RevitWriter.ReadSnapshot(sibling);
                 var siblingReadback = Readback(sibling, single.Item2);
                 string beforeSiblingConnectors = JsonSerializer.Serialize(Connectors(sibling));
-                var other = first.First(x => ApiClient.Text(x.Item2, "family") == "ACK" && ApiClient.Text(x.Item1.GetProperty("inputs"), "connection_side") != ApiClient.Text(single.Item1.GetProperty("inputs"), "connection_side"));
+                var other = placements.First(x => ApiClient.Text(x.Item2, "family") == "ACK" && ApiClient.Text(x.Item1.GetProperty("inputs"), "connection_side") != ApiClient.Text(single.Item1.GetProperty("inputs"), "connection_side"));
                 var originalLocation = ((LocationPoint)single.Item4.Location).Point;
                 // Updating single to a different connection side while sibling shares its type
                 // must leave sibling's location, snapshot and connectors untouched.
@@ -170,8 +170,8 @@ namespace CalroRo.RevitSelector
                 Readback(sibling, single.Item2);
                 if (RevitWriter.ReadSnapshot(sibling) != beforeSibling) throw new Exception("Sibling changed after row/circuit update.");
                 validations.Add("rows_circuits_update_isolated");
-                var singleDuty = first.First(x => ApiClient.Text(x.Item2, "family") == "ACK" && ApiClient.Text(x.Item1.GetProperty("inputs"), "mode") == "cooler");
-                RevitWriter.Apply(doc, singleDuty.Item1, singleDuty.Item2, singleDuty.Item3, single.Item4);
+                var cooler = placements.First(x => ApiClient.Text(x.Item2, "family") == "ACK" && ApiClient.Text(x.Item1.GetProperty("inputs"), "mode") == "cooler");
+                RevitWriter.Apply(doc, cooler.Item1, cooler.Item2, cooler.Item3, single.Item4);
                 // After a single-duty update, no cooling or heating seasonal parameter may keep a
                 // value from the changeover selection.
                 foreach (var parameter in ParameterRegistry.Instances.Where(p => p.Name.StartsWith("GP_Cooling_") || p.Name.StartsWith("GP_Heating_")))
@@ -180,14 +180,14 @@ namespace CalroRo.RevitSelector
 
                 int beforeCount = new FilteredElementCollector(doc).GetElementCount();
                 string beforeSnapshot = RevitWriter.ReadSnapshot(single.Item4);
-                var missing = System.Text.Json.Nodes.JsonNode.Parse(singleDuty.Item1.GetRawText());
+                var missing = System.Text.Json.Nodes.JsonNode.Parse(cooler.Item1.GetRawText());
                 var missingParameters = missing["results"][0]["bim"]["parameters"].AsArray();
                 missingParameters.Add(new System.Text.Json.Nodes.JsonObject { ["name"] = "GP_Intentionally_Missing_Test_Parameter", ["unit"] = "number", ["value"] = 123 });
-                ExpectFailure(() => { using JsonDocument d = JsonDocument.Parse(missing.ToJsonString()); RevitWriter.Apply(doc, d.RootElement, d.RootElement.GetProperty("results")[0], singleDuty.Item3, single.Item4); }, e => e.Message.Contains("GP_Intentionally_Missing_Test_Parameter"));
+                ExpectFailure(() => { using JsonDocument d = JsonDocument.Parse(missing.ToJsonString()); RevitWriter.Apply(doc, d.RootElement, d.RootElement.GetProperty("results")[0], cooler.Item3, single.Item4); }, e => e.Message.Contains("GP_Intentionally_Missing_Test_Parameter"));
                 if (beforeCount != new FilteredElementCollector(doc).GetElementCount() || beforeSnapshot != RevitWriter.ReadSnapshot(single.Item4)) throw new Exception("Failure did not roll back.");
                 validations.Add("missing_parameter_failure_rolls_back_entire_update");
 
-                var flowChanged = System.Text.Json.Nodes.JsonNode.Parse(singleDuty.Item2.GetRawText());
+                var flowChanged = System.Text.Json.Nodes.JsonNode.Parse(cooler.Item2.GetRawText());
                 bool changedAirFlow = false;
                 // Only the product's air flow changes (+100 m3/h), so it disagrees with the
                 // unchanged response passed alongside it, and Apply must refuse with a message
@@ -195,14 +195,14 @@ namespace CalroRo.RevitSelector
                 foreach (var mapping in flowChanged["bim"]["parameters"].AsArray()) if (mapping["name"].GetValue<string>() == "GP_Air_Flow") { mapping["value"] = mapping["value"].GetValue<double>() + 100.0; changedAirFlow = true; }
                 // With no GP_Air_Flow mapping, one is added from performance plus 100; for
                 // example, 1500 becomes 1600 m3/h.
-                if (!changedAirFlow) flowChanged["bim"]["parameters"].AsArray().Add(new System.Text.Json.Nodes.JsonObject { ["name"] = "GP_Air_Flow", ["unit"] = "m3_h", ["value"] = singleDuty.Item2.GetProperty("performance").GetProperty("air_flow_m3_h").GetDouble() + 100 });
+                if (!changedAirFlow) flowChanged["bim"]["parameters"].AsArray().Add(new System.Text.Json.Nodes.JsonObject { ["name"] = "GP_Air_Flow", ["unit"] = "m3_h", ["value"] = cooler.Item2.GetProperty("performance").GetProperty("air_flow_m3_h").GetDouble() + 100 });
                 using (var json = JsonDocument.Parse(flowChanged.ToJsonString()))
-                    ExpectFailure(() => RevitWriter.Apply(doc, singleDuty.Item1, json.RootElement, singleDuty.Item3, single.Item4), e => e.Message.Contains("Ontwerpdebiet"));
-                var readOnly = System.Text.Json.Nodes.JsonNode.Parse(singleDuty.Item2.GetRawText());
+                    ExpectFailure(() => RevitWriter.Apply(doc, cooler.Item1, json.RootElement, cooler.Item3, single.Item4), e => e.Message.Contains("Ontwerpdebiet"));
+                var readOnly = System.Text.Json.Nodes.JsonNode.Parse(cooler.Item2.GetRawText());
                 var readOnlyMapping = readOnly["bim"]["parameters"].AsArray().FirstOrDefault(m => m["name"].GetValue<string>() == "NLRS_M_c01_debiet");
                 if (readOnlyMapping != null) readOnlyMapping["value"] = 1; else readOnly["bim"]["parameters"].AsArray().Add(new System.Text.Json.Nodes.JsonObject { ["name"] = "NLRS_M_c01_debiet", ["unit"] = "m3_h", ["value"] = 1 });
                 using (var json = JsonDocument.Parse(readOnly.ToJsonString()))
-                    ExpectFailure(() => RevitWriter.Apply(doc, singleDuty.Item1, json.RootElement, singleDuty.Item3, single.Item4), e => e.Message.Contains("NLRS_M_c01_debiet"));
+                    ExpectFailure(() => RevitWriter.Apply(doc, cooler.Item1, json.RootElement, cooler.Item3, single.Item4), e => e.Message.Contains("NLRS_M_c01_debiet"));
                 // beforeCount and beforeSnapshot are still the ones taken before the
                 // missing-parameter test. This only holds while no Apply succeeds between there
                 // and here, so a passing update inserted in between would break both comparisons.
@@ -214,32 +214,32 @@ namespace CalroRo.RevitSelector
                     // The token is cancelled before the call, so Apply must stop with
                     // OperationCanceledException and leave the instance as it was.
                     cancel.Cancel();
-                    ExpectFailure(() => RevitWriter.Apply(doc, singleDuty.Item1, singleDuty.Item2, singleDuty.Item3, single.Item4, null, null, cancel.Token), e => e is OperationCanceledException);
+                    ExpectFailure(() => RevitWriter.Apply(doc, cooler.Item1, cooler.Item2, cooler.Item3, single.Item4, null, null, cancel.Token), e => e is OperationCanceledException);
                 }
                 if (beforeSnapshot != RevitWriter.ReadSnapshot(single.Item4)) throw new Exception("Cancelled update mutated instance.");
                 validations.Add("cancelled_update_preserves_model");
 
-                var checksumChanged = System.Text.Json.Nodes.JsonNode.Parse(singleDuty.Item2.GetRawText());
+                var checksumChanged = System.Text.Json.Nodes.JsonNode.Parse(cooler.Item2.GetRawText());
                 checksumChanged["bim"]["sha256"] = new string('0', 64);
                 using (var json = JsonDocument.Parse(checksumChanged.ToJsonString()))
-                    ExpectFailure(() => RevitWriter.Apply(doc, singleDuty.Item1, json.RootElement, singleDuty.Item3, null, new XYZ(-16, 0, 0), level), e => e.Message.Contains("modelchecksum"));
+                    ExpectFailure(() => RevitWriter.Apply(doc, cooler.Item1, json.RootElement, cooler.Item3, null, new XYZ(-16, 0, 0), level), e => e.Message.Contains("modelchecksum"));
                 validations.Add("checksum_mismatch_refused");
 
-                var releaseMismatch = System.Text.Json.Nodes.JsonNode.Parse(singleDuty.Item2.GetRawText());
+                var releaseMismatch = System.Text.Json.Nodes.JsonNode.Parse(cooler.Item2.GetRawText());
                 releaseMismatch["bim"]["release"] = "wrong-release";
                 using (var json = JsonDocument.Parse(releaseMismatch.ToJsonString()))
-                    ExpectFailure(() => RevitWriter.Apply(doc, singleDuty.Item1, json.RootElement, singleDuty.Item3, single.Item4), e => e.Message.Contains("modelrelease"));
+                    ExpectFailure(() => RevitWriter.Apply(doc, cooler.Item1, json.RootElement, cooler.Item3, single.Item4), e => e.Message.Contains("modelrelease"));
                 validations.Add("wrong_loaded_release_refused");
 
-                var unavailable = System.Text.Json.Nodes.JsonNode.Parse(singleDuty.Item2.GetRawText());
+                var unavailable = System.Text.Json.Nodes.JsonNode.Parse(cooler.Item2.GetRawText());
                 unavailable["bim"]["status"] = "unavailable";
                 using (var json = JsonDocument.Parse(unavailable.ToJsonString()))
-                    ExpectFailure(() => RevitWriter.Apply(doc, singleDuty.Item1, json.RootElement, singleDuty.Item3, single.Item4), e => e.Message.Contains("Onbeschikbaar model"));
+                    ExpectFailure(() => RevitWriter.Apply(doc, cooler.Item1, json.RootElement, cooler.Item3, single.Item4), e => e.Message.Contains("Onbeschikbaar model"));
                 using (Document otherDocument = ui.Application.NewProjectDocument(UnitSystem.Imperial))
                 {
                     // A target belonging to another document must be refused. The second document
                     // is closed unsaved in finally even when the expectation fails.
-                    try { ExpectFailure(() => RevitWriter.Apply(otherDocument, singleDuty.Item1, singleDuty.Item2, singleDuty.Item3, single.Item4), e => e.Message.Contains("in dit project")); }
+                    try { ExpectFailure(() => RevitWriter.Apply(otherDocument, cooler.Item1, cooler.Item2, cooler.Item3, single.Item4), e => e.Message.Contains("in dit project")); }
                     finally { otherDocument.Close(false); }
                 }
                 if (beforeSnapshot != RevitWriter.ReadSnapshot(single.Item4)) throw new Exception("Unavailable BIM or other-document failure mutated instance.");
@@ -284,21 +284,21 @@ namespace CalroRo.RevitSelector
                 {
                     t.Start(); single.Item4.Pinned = true; t.Commit();
                 }
-                ExpectFailure(() => RevitWriter.Apply(doc, singleDuty.Item1, singleDuty.Item2, singleDuty.Item3, single.Item4), e => e.Message.Contains("niet-vastgezette"));
+                ExpectFailure(() => RevitWriter.Apply(doc, cooler.Item1, cooler.Item2, cooler.Item3, single.Item4), e => e.Message.Contains("niet-vastgezette"));
                 // The pin is cleared so the following cancellation test fails for cancellation
                 // rather than for the pin, and the project is saved unpinned.
                 using (Transaction t = new Transaction(doc, "Controle herstellen")) { t.Start(); single.Item4.Pinned = false; t.Commit(); }
                 validations.Add("pinned_instance_refused");
 
                 string beforeCancel = RevitWriter.ReadSnapshot(single.Item4);
-                ExpectFailure(() => RevitWriter.Apply(doc, singleDuty.Item1, singleDuty.Item2, singleDuty.Item3, single.Item4, null, null, new CancellationToken(true)), e => e is OperationCanceledException);
+                ExpectFailure(() => RevitWriter.Apply(doc, cooler.Item1, cooler.Item2, cooler.Item3, single.Item4, null, null, new CancellationToken(true)), e => e is OperationCanceledException);
                 if (beforeCancel != RevitWriter.ReadSnapshot(single.Item4)) throw new Exception("Cancelled operation changed the unit.");
                 validations.Add("cancelled_operation_preserves_instance");
                 // The key is UniqueId because it survives save and reopen. The count is every
                 // placed example plus the sibling, so the refused placement at x = -16 must have
                 // created nothing.
                 var beforePersistence = new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().Where(RevitWriter.IsGpUnit).ToDictionary(unit => unit.UniqueId, unit => new { snapshot = RevitWriter.ReadSnapshot(unit), connectors = JsonSerializer.Serialize(Connectors(unit)) });
-                if (beforePersistence.Count != first.Count + 1) throw new Exception("Unexpected unit count before saving the project.");
+                if (beforePersistence.Count != placements.Count + 1) throw new Exception("Unexpected unit count before saving the project.");
                 doc.SaveAs(Path.Combine(directory, "GP-Technics-changeover-demo.rvt"), new SaveAsOptions { OverwriteExistingFile = true, MaximumBackups = 1 });
                 doc.Close(false);
                 // doc is cleared before reopening so that, if OpenDocumentFile throws, finally
